@@ -224,8 +224,7 @@ namespace Vlc.DotNet.Wpf.Samples
                 if (PopupFlag == true)
                 {
                     PopupFlag = false;
-                    BRIVERIAMiraCast.Control.PopupWindow CC_Window = new BRIVERIAMiraCast.Control.PopupWindow();
-                    if (CC_Window.ShowPopupMessageBox() == false)
+                    if (ShowConnectMessageBox() == false)
                     {
                         // Declining the pairing closes the window. Set is still called after this,
                         // so the waiting broadcast thread is released either way.
