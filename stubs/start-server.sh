@@ -6,7 +6,11 @@ here=$(cd "$(dirname "$0")" && pwd)
 server=$here/../001_MediaBackgroundServer
 dotnet build -nologo -v q "$server/MediaBackgroundServer.csproj"
 bash "$here/build.sh"
-cp "$here"/bin/*.exe "$server/bin/Debug/net48/"
+for file in "$here"/bin/*.exe; do
+    # A companion that is still running keeps its file: it can't be overwritten, nor replaced
+    # without losing the name that the server finds it by.
+    cmp -s "$file" "$server/bin/Debug/net48/${file##*/}" || cp "$file" "$server/bin/Debug/net48/"
+done
 export LD_LIBRARY_PATH=$here/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 export ProgramFiles=$here/ProgramFiles
 export MONO_IOMAP=all

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -60,10 +61,8 @@ namespace Tests
             SetSwitch("MiracastPower", "off");
             StartServer();
 
-            Assert.True(WaitFor(() => RegistryText().Contains("AirplayPower"), 15), "AirplayPower was not written");
-            string values = RegistryText();
-            Assert.Matches("name=\"AirplayPower\"\\s+type=\"string\">off<", values);
-            Assert.Matches("name=\"MiracastName\"\\s+type=\"string\">" + Environment.MachineName + "<", values);
+            Assert.True(WaitFor(() => Regex.IsMatch(RegistryText(), "name=\"AirplayPower\"\\s+type=\"string\">off<"), 15), "AirplayPower was not written off");
+            Assert.Matches("name=\"MiracastName\"\\s+type=\"string\">" + Environment.MachineName + "<", RegistryText());
         }
 
         [Fact]
