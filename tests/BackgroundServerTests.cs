@@ -80,6 +80,22 @@ namespace Tests
             Assert.Equal(1, Posted("AirPlayerClose"));
         }
 
+        [Fact]
+        public void AirplayServerIsKeptWhenStreamPlayerStartsDuringTheWait()
+        {
+            SetSwitch("AirplayPower", "on");
+            File.WriteAllText(Path.Combine(dir, "ProgramFiles", "Bonjour", "mDNSResponder.exe"), "");
+            StartServer();
+            Assert.True(WaitFor(() => Posted("AirPlayerClose") == 1, 15), "the AirPlay server was not started");
+
+            // The next pass looks 3 s after the start and waits 5 s before it decides.
+            Thread.Sleep(5000);
+            StartCompanion(StreamPlayer);
+            Thread.Sleep(5000);
+            Assert.Equal(1, Running(InterServer));
+            Assert.Equal(1, Posted("AirPlayerClose"));
+        }
+
         public void Dispose()
         {
             if (server != null && !server.HasExited)

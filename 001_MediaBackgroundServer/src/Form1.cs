@@ -227,10 +227,10 @@ namespace MediaBackgroundServer
                             }
                             else
                             {
-                                // This pass takes 8 s instead of 3 s. The stream player flag comes
-                                // from the process snapshot taken before the wait, so a player
-                                // started during the wait is not seen and the server is killed.
+                                // This pass takes 8 s instead of 3 s. The stream player is looked
+                                // up again after the wait, so a player started during it is seen.
                                 Thread.Sleep(5000);
+                                blnIsStreamPlayerRun = Process.GetProcessesByName("BRIVERIAStreamPlayer").Length > 0;
                                 if (blnIsStreamPlayerRun == false)
                                      KillPaint("BRIVERIAInterServer");
                             }

@@ -291,9 +291,9 @@ namespace Vlc.DotNet.Wpf.Samples
         }
 
         /// <summary>
-        /// Reads a string value from the HyStream key under HKLM (32-bit view). Returns "" on any
-        /// failure, including a missing key, a missing value, or denied access, because the
-        /// resulting exception is caught.
+        /// Reads a string value from the HyStream key under HKLM (32-bit view). Returns "" for a
+        /// missing value, and on any failure, including a missing key or denied access, because
+        /// the resulting exception is caught.
         /// </summary>
         public string GetRegistring(string MiracastStr)
         {
@@ -303,7 +303,7 @@ namespace Vlc.DotNet.Wpf.Samples
             {
                 RegistryKey RegBase = Microsoft.Win32.Registry.LocalMachine;
                 RegistryKey MiraCast = RegBase.OpenSubKey(regBasePath);
-                GetStr = MiraCast.GetValue(MiracastStr).ToString();
+                GetStr = MiraCast.GetValue(MiracastStr, "").ToString();
                 RegBase.Close();
                 MiraCast.Close();
                 return GetStr;
@@ -448,6 +448,7 @@ namespace Vlc.DotNet.Wpf.Samples
                         break;
                     case WFDBroadcastEventArgs._WFDEventType.Provision:
                         OutputDebugString("_WFDEventType.Provision");
+                        mre.Reset();
                         PopupFlag = true;
                         // Waits for the timer tick to show the popup and call mre.Set.
                         mre.WaitOne();
@@ -740,14 +741,14 @@ namespace Vlc.DotNet.Wpf.Samples
         {
             GridBackGround.Visibility = System.Windows.Visibility.Hidden;
             WindowState = WindowState.Maximized;
-            MainGrid.Width = Width;
-            GridHeader.Width = Width;
-            GridHeaderForeg.Width = Width;
-            ImgHeader.Width = Width;
+            MainGrid.Width = SystemParameters.PrimaryScreenWidth;
+            GridHeader.Width = SystemParameters.PrimaryScreenWidth;
+            GridHeaderForeg.Width = SystemParameters.PrimaryScreenWidth;
+            ImgHeader.Width = SystemParameters.PrimaryScreenWidth;
 
-            GridBottom.Width = Width;
-            GridBottomForeg.Width = Width;
-            ImgBottom.Width = Width;
+            GridBottom.Width = SystemParameters.PrimaryScreenWidth;
+            GridBottomForeg.Width = SystemParameters.PrimaryScreenWidth;
+            ImgBottom.Width = SystemParameters.PrimaryScreenWidth;
 
             GridHeader.Margin = new System.Windows.Thickness(0, 0, 0, 0);
             GridHeaderForeg.Margin = new System.Windows.Thickness(0, 0, 0, 0);
@@ -788,6 +789,7 @@ namespace Vlc.DotNet.Wpf.Samples
 
             GridBottom.Width = 800;
             GridBottomForeg.Width = 800;
+            ImgBottom.Width = 800;
             
             GridHeader.Margin = new System.Windows.Thickness(12, 12, 12, 0);
             GridHeaderForeg.Margin = new System.Windows.Thickness(12, 12, 12, 0);
