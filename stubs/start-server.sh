@@ -3,7 +3,7 @@
 # beside it, user32's stand-in on LD_LIBRARY_PATH and a placeholder Bonjour under ProgramFiles.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-server=$here/../001_MediaBackgroundServer
+server=$here/../MediaBackgroundServer
 dotnet build -nologo -v q "$server/MediaBackgroundServer.csproj"
 bash "$here/build.sh"
 for file in "$here"/bin/*.exe; do
