@@ -11,7 +11,7 @@ namespace MediaBackgroundServer
     public partial class Form1 : Form
     {
             
-            private const string userRoot = "HKEY_LOCAL_MACHINE\\SOFTWARE\\BRIVERIA\\HyStream";
+            private const string keyName = "HKEY_LOCAL_MACHINE\\SOFTWARE\\BRIVERIA\\HyStream";
 
             /// <summary>
             /// Field order must stay sequential because the struct is passed by reference to
@@ -64,7 +64,7 @@ namespace MediaBackgroundServer
                 String strMachineName = System.Environment.MachineName;
                 // This is rewritten with the current machine name on every start, overwriting any
                 // earlier value.
-                Registry.SetValue(userRoot, "MiracastName", strMachineName);
+                Registry.SetValue(keyName, "MiracastName", strMachineName);
                 
                 // Each receiver gets its own polling thread, so a slow pass on one does not delay
                 // the other.
@@ -87,9 +87,9 @@ namespace MediaBackgroundServer
                     cpd.lpData = IntPtr.Zero;
                     //空出Airplay視窗位置
                     if(ct == CloseType.Miracast)
-                    PostMessage(hWnd, MSG_MAINCONTROLMIRACLOSE, /*WPARAM*/ (uint)1, ref cpd);
+                    PostMessage(hWnd, MSG_MAINCONTROLMIRACLOSE, /*WPARAM*/ 1, ref cpd);
                     else if(ct == CloseType.Airplay)
-                    PostMessage(hWnd, MSG_MAINCONTROLAIRCLOSE, /*WPARAM*/ (uint)1, ref cpd);
+                    PostMessage(hWnd, MSG_MAINCONTROLAIRCLOSE, /*WPARAM*/ 1, ref cpd);
 
                     
             }
@@ -100,15 +100,15 @@ namespace MediaBackgroundServer
                         // GetValue returns null only when the key itself is missing. If the key
                         // exists but the value is missing, it returns "", which is not "on" and is
                         // treated as off without being written back.
-                        String strMircast = (String)Registry.GetValue(userRoot, "MiracastPower", "");
+                        String strMiracast = (String)Registry.GetValue(keyName, "MiracastPower", "");
                        
                         //如果沒有抓到值(沒找到此KEY)
-                        if (strMircast == null)
+                        if (strMiracast == null)
                         {   
                             //給他一個字串
-                            strMircast = "off";
+                            strMiracast = "off";
                             //修改 登錄機碼中 MiracastPower 的值  --> off
-                            Registry.SetValue(userRoot, "MiracastPower", "off");
+                            Registry.SetValue(keyName, "MiracastPower", "off");
                         }
                         // ProcessName has no ".exe" and the comparisons below are exact and
                         // case-sensitive. One snapshot serves the whole pass.
@@ -125,7 +125,7 @@ namespace MediaBackgroundServer
                         }
                         string strPath = Application.StartupPath;
                         strPath += @"\BRIVERIAWirelessMediaPlayer.exe";
-                        if (strMircast.Equals("on"))
+                        if (strMiracast.Equals("on"))
                         {    
                              //如果Miracast Server 沒執行
                              if (blnIsRun == false)
@@ -143,7 +143,7 @@ namespace MediaBackgroundServer
                              else
                              {
                                 if (!CheckPlatform())
-                                   KillPaint("BRIVERIAWirelessMediaPlayer");
+                                   KillProcess("BRIVERIAWirelessMediaPlayer");
                                
                              }
                              
@@ -152,7 +152,7 @@ namespace MediaBackgroundServer
                         {
                             //如果有執行，就殺掉
                              if (blnIsRun == true)
-                                          KillPaint("BRIVERIAWirelessMediaPlayer");
+                                          KillProcess("BRIVERIAWirelessMediaPlayer");
                         }
                         
                         // A change to the switch takes effect within about 3 s.
@@ -167,21 +167,21 @@ namespace MediaBackgroundServer
                         
                         // Null (missing key) and "" (missing value) are both rewritten as "off"
                         // here, so after one pass this switch always exists in the registry.
-                        String strAirplay = (String)Registry.GetValue(userRoot, "AirplayPower", "");
+                        String strAirplay = (String)Registry.GetValue(keyName, "AirplayPower", "");
                        
                         //如果沒有抓到值(沒找到此KEY)
                         if (strAirplay == null)
                         {
                             strAirplay = "off";
                             //修改 登錄機碼中 AirplayPower 的值  --> off
-                            Registry.SetValue(userRoot, "AirplayPower", "off");
+                            Registry.SetValue(keyName, "AirplayPower", "off");
                         }
                         //強制如果登錄機碼 空白 寫預設值
                         if (strAirplay.Equals(""))
                         {
                             strAirplay = "off";
                             
-                            Registry.SetValue(userRoot, "AirplayPower", "off");
+                            Registry.SetValue(keyName, "AirplayPower", "off");
                         }
 
                         Process[] processes = Process.GetProcesses();
@@ -232,7 +232,7 @@ namespace MediaBackgroundServer
                                 Thread.Sleep(5000);
                                 blnIsStreamPlayerRun = Process.GetProcessesByName("BRIVERIAStreamPlayer").Length > 0;
                                 if (blnIsStreamPlayerRun == false)
-                                     KillPaint("BRIVERIAInterServer");
+                                     KillProcess("BRIVERIAInterServer");
                             }
                            
                         }
@@ -241,9 +241,9 @@ namespace MediaBackgroundServer
                           
                               //狀態如果變更成 off -> 殺掉
                               if(blnIsInterServerRun ==true)
-                                   KillPaint("BRIVERIAInterServer");
+                                   KillProcess("BRIVERIAInterServer");
                               if(blnIsStreamPlayerRun==true)
-                                   KillPaint("BRIVERIAStreamPlayer");
+                                   KillProcess("BRIVERIAStreamPlayer");
                             
 
                         }
@@ -251,9 +251,9 @@ namespace MediaBackgroundServer
                         if (!CheckBonjourService())
                         {
                             if (blnIsInterServerRun == true)
-                                KillPaint("BRIVERIAInterServer");
+                                KillProcess("BRIVERIAInterServer");
                             if (blnIsStreamPlayerRun == true)
-                                KillPaint("BRIVERIAStreamPlayer");
+                                KillProcess("BRIVERIAStreamPlayer");
                         }
                         
                         Thread.Sleep(3000);
@@ -262,20 +262,16 @@ namespace MediaBackgroundServer
             }
             private bool CheckPlatform()
             {
-                bool bRet = false;
-                bRet = true;
-
-                return bRet;
+                return true;
             }
             /// <summary>
             /// Only the first process with this name is killed; any others keep running. Every
             /// handle returned is disposed, even if Kill throws.
             /// </summary>
-            public static void KillPaint(String strName)
+            public static void KillProcess(String strName)
             {   
                 
                 Process[] myProcess = null;
-                myProcess = Process.GetProcessesByName(strName);
                 try
                 {
                     myProcess = Process.GetProcessesByName(strName);
