@@ -172,11 +172,11 @@ namespace Vlc.DotNet.Wpf.Samples
         {
             if (e.Message == this.MSG_MAINCONTROLMIRASCREEN)
             {
-                if (((UIntPtr)e.wParam).ToUInt32() == 0)//1 full screen 
+                if (e.wParam.ToUInt32() == 0)//1 full screen 
                 {
                     NormalScreen();
                 }
-                else if (((UIntPtr)e.wParam).ToUInt32() == 1)
+                else if (e.wParam.ToUInt32() == 1)
                 {
                     FullScreen();
                 }
@@ -238,8 +238,8 @@ namespace Vlc.DotNet.Wpf.Samples
                     DisplayFlag = false;
                         // Tells the companion app that the player is now showing. If the companion
                         // window is not found, the handle is zero and nothing is received.
-                        IntPtr stat = FindWindow("AirplayMainControl", "AirplayMainControl");
-                        IntPtr ret = PostMessage(stat, MSG_MAINCONTROLMIRASHOW, UIntPtr.Zero, IntPtr.Zero);
+                        IntPtr hWnd = FindWindow("AirplayMainControl", "AirplayMainControl");
+                        PostMessage(hWnd, MSG_MAINCONTROLMIRASHOW, UIntPtr.Zero, IntPtr.Zero);
 
                         // Restores the last screen mode saved by FullScreen or NormalScreen.
                         string registring = GetRegistring("MiracastFullScreen");
@@ -256,15 +256,15 @@ namespace Vlc.DotNet.Wpf.Samples
                             WindowState = WindowState.Maximized;
                             // The full width of the primary screen is used here, not Width, so
                             // that the bars span the screen in this path.
-                            Double top = SystemParameters.PrimaryScreenWidth;
-                            MainGrid.Width = top;
-                            GridHeader.Width = top;
-                            GridHeaderForeg.Width = top;
-                            ImgHeader.Width = top;
+                            Double screenWidth = SystemParameters.PrimaryScreenWidth;
+                            MainGrid.Width = screenWidth;
+                            GridHeader.Width = screenWidth;
+                            GridHeaderForeg.Width = screenWidth;
+                            ImgHeader.Width = screenWidth;
 
-                            GridBottom.Width = top;
-                            GridBottomForeg.Width = top;
-                            ImgBottom.Width = top;
+                            GridBottom.Width = screenWidth;
+                            GridBottomForeg.Width = screenWidth;
+                            ImgBottom.Width = screenWidth;
 
                             GridHeader.Margin = new System.Windows.Thickness(0, 0, 0, 0);
                             GridHeaderForeg.Margin = new System.Windows.Thickness(0, 0, 0, 0);
@@ -320,7 +320,6 @@ namespace Vlc.DotNet.Wpf.Samples
         /// </summary>
         public void SetRegistring(string MiracastStr, string WriteStr)
         {
-            string GetStr = "";
             string regBasePath = @"SOFTWARE\Wow6432Node\BRIVERIA\HyStream";
             try
             {
@@ -525,13 +524,6 @@ namespace Vlc.DotNet.Wpf.Samples
                                 {
                                     OutputDebugString("Connecting with auto pushbutton\n");
                                     System.Runtime.InteropServices.Marshal.StructureToPtr(Response, ptrNotificationResult, true);
-                                    string myOutput = "";
-                                    for (int i = 0; i < 24; i++)
-                                    {
-                                        byte ss = System.Runtime.InteropServices.Marshal.ReadByte(ptrNotificationResult + i);
-                                        myOutput += string.Format("{0:x2} ", ss);
-                                        if ((i % 8) == 7)  myOutput += "\n";
-                                    }
                                 }
                                 if (Response.ProvisioningData.ConfigMethod == Class1.DOT11_WPS_CONFIG_METHOD.DOT11_WPS_CONFIG_METHOD_DISPLAY)
                                 {
@@ -539,24 +531,11 @@ namespace Vlc.DotNet.Wpf.Samples
                                     string passKey = "00000000";
                                     Response.ProvisioningData.uPassKeyLength = 8;
                                     byte[] strData = Encoding.ASCII.GetBytes(passKey);
-                                    string sdf = "";
-                                    for (int i = 0; i < strData.Length; i++)
-                                    {
-                                        sdf += string.Format("{0:x2} ", strData[i]);
-                                    }
                                     System.Runtime.InteropServices.Marshal.StructureToPtr(Response, ptrNotificationResult, false);
                                     // The passkey bytes are copied after StructureToPtr, so that
                                     // writing the structure does not overwrite them. They go in at
                                     // offset 16 of the result buffer.
                                     System.Runtime.InteropServices.Marshal.Copy(strData, 0, ptrNotificationResult + 16, strData.Length);
-                                    string myOutput = "";
-                                    for (int i = 0; i < 24; i++)
-                                    {
-                                        byte ss = System.Runtime.InteropServices.Marshal.ReadByte(ptrNotificationResult + i);
-                                        myOutput += string.Format("{0:x2} ", ss);
-                                        if ((i % 8) == 7)
-                                            myOutput += "\n";
-                                    }
                                 }
                                 if (Response.ProvisioningData.ConfigMethod == Class1.DOT11_WPS_CONFIG_METHOD.DOT11_WPS_CONFIG_METHOD_KEYPAD)
                                 {
@@ -569,9 +548,6 @@ namespace Vlc.DotNet.Wpf.Samples
                             break;
                         case Class1.WFD_DISPLAY_SINK_NOTIFICATION_TYPE.WFD_DISPLAY_SINK_EVENT_CONNECT_COMPLETE:
                             OutputDebugString("ConnectCompleteNotification: \n");
-                            if (Notification.ConnectCompleteInfo.strProfile != System.IntPtr.Zero){
-                                string profileName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(Notification.ConnectCompleteInfo.strProfile);
-                            }
                             // The RTSP address is read as four raw bytes at a fixed offset in the
                             // native notification, not through the marshalled structure.
                             byte[] rtspIp = new byte[4];
@@ -606,7 +582,7 @@ namespace Vlc.DotNet.Wpf.Samples
         private void _timer_Tick(object sender, EventArgs e)
         {
             _timer.Stop();
-            Int64 hr = Class1.WFDDisplaySinkStop();
+            Class1.WFDDisplaySinkStop();
             _startTimer.Start();
         }
 
@@ -633,7 +609,6 @@ namespace Vlc.DotNet.Wpf.Samples
 
             Int64 hr = MiracastLib.Class1.WFDDisplaySinkStart(uResolutions, uDisplayRefreshRates, fEnableHDCP, IntPtr.Zero, _miracastCallback);
 
-            object[] settingParams = { uResolutions, uDisplayRefreshRates, fEnableHDCP, hr };
             if (hr == 0)
                 OutputDebugString("Start success!!!");
             else
@@ -659,13 +634,8 @@ namespace Vlc.DotNet.Wpf.Samples
             MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD cfgMethod = 0;
             try
             {
-                Boolean pushButtonExist = false;
                 Boolean displayExist = false;
                 Boolean keypadExist = false;
-                if ((PossiblecfgMethod & MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD.DOT11_WPS_CONFIG_METHOD_PBC) != 0)
-                {
-                    pushButtonExist = true;
-                }
                 if ((PossiblecfgMethod & MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD.DOT11_WPS_CONFIG_METHOD_DISPLAY) != 0)
                 {
                     displayExist = true;
@@ -680,7 +650,6 @@ namespace Vlc.DotNet.Wpf.Samples
                 if (keypadExist == true)
                 {
                     cfgMethod = MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD.DOT11_WPS_CONFIG_METHOD_KEYPAD;
-                    int secTimer = 60;
                 }
 
                 if (displayExist == true)
@@ -726,12 +695,12 @@ namespace Vlc.DotNet.Wpf.Samples
         {
             // The companion app is told about the change (wParam 1) after the local switch.
             FullScreen();
-            IntPtr stat = FindWindow("AirplayMainControl", "AirplayMainControl");
+            IntPtr hWnd = FindWindow("AirplayMainControl", "AirplayMainControl");
             COPYDATASTRUCT cds;
             cds.cbData = 0;
             cds.dwData = 0;
             cds.lpData = IntPtr.Zero;
-            SendMessage(stat, MSG_MAINCONTROLMIRASCREEN, 1, ref cds);
+            SendMessage(hWnd, MSG_MAINCONTROLMIRASCREEN, 1, ref cds);
         }
         /// <summary>
         /// Stretches the bars to the full width and removes their margins. The mode is saved to the
@@ -768,12 +737,12 @@ namespace Vlc.DotNet.Wpf.Samples
         {
             NormalScreen();
 
-            IntPtr stat = FindWindow("AirplayMainControl", "AirplayMainControl");
+            IntPtr hWnd = FindWindow("AirplayMainControl", "AirplayMainControl");
             COPYDATASTRUCT cds;
             cds.cbData = 0;
             cds.dwData = 0;
             cds.lpData = IntPtr.Zero;
-            SendMessage(stat, MSG_MAINCONTROLMIRASCREEN, 0, ref cds);
+            SendMessage(hWnd, MSG_MAINCONTROLMIRASCREEN, 0, ref cds);
         }
         /// <summary>
         /// Returns to the 824-wide frame: 800-wide bars plus 12 px margins on each side make 824.

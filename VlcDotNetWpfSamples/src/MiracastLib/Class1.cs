@@ -58,7 +58,6 @@ namespace MiracastLib
         public struct CONNECT_COMPLETE_INFO
         {
             [FieldOffset(0)] public IntPtr hSessionHandle;
-            [FieldOffset(72)] public IntPtr strProfile;
             [FieldOffset(336)] public ushort uRTSPPort;
         }
 
